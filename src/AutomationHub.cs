@@ -217,7 +217,7 @@ public class AutomationHub : MonoBehaviour
             // Chests in range and, where enabled, boats and carts, skipping storage
             // excluded from the Autosorter.
             StorageScan.Collect(center, radius, StorageScan.LocalPlayerId(),
-                StorageExclusion.Use.Sorter, chestScratch, linkAdmin: true,
+                StorageExclusion.Use.Sorter, chestScratch, hopperStores: true,
                 vehicleScratch,
                 ValConfig.CraftFromBoats.Value, ValConfig.CraftFromCarts.Value);
         }
@@ -261,7 +261,7 @@ public class AutomationHub : MonoBehaviour
         {
             StorageScan.Collect(transform.position, EffectiveRadius,
                 StorageScan.LocalPlayerId(), StorageExclusion.Use.Sorter, null,
-                linkAdmin: false, vehicleScratch,
+                hopperStores: false, vehicleScratch,
                 ValConfig.CraftFromBoats.Value, ValConfig.CraftFromCarts.Value);
         }
 

@@ -149,7 +149,7 @@ public class CoreSockets : MonoBehaviour
             loose.m_stack = 1;
             loose.m_dropPrefab = prefab;
             loose.m_worldLevel = Game.m_worldLevel;
-            PlayerDelivery.Give(loose, null, dropIfNoClaim: false);
+            PlayerDelivery.Give(loose, null, asIfDropped: false);
             return true;
         }
         var inv = player.GetInventory();

@@ -11,6 +11,96 @@ namespace DvergerAutomation
     using System.Collections.Generic;
     using UnityEngine;
 
+    /// <summary>The plug-in: binds the settings, loads the asset bundle and the strings, sets up
+    /// the machines' stores and pieces, and patches the game.</summary>
+    [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
+    public class DvergerAutomation : BaseUnityPlugin
+    {
+        public const string PluginGUID = "DvergerAutomation";
+        public const string PluginName = "Dverger Automation";
+        public const string PluginVersion = "1.0.0";
+        private const string BundleName = "dvergerautomation";
+        private const string EnglishResource = "DvergerAutomation.english.json";
+
+        internal static BepInEx.Logging.ManualLogSource Log;
+        internal static AssetBundle EmbeddedResourceBundle;
+
+        private void Awake()
+        {
+            Log = Logger;
+            ValConfig.Bind(Config);
+            global::DvergerAutomation.Logger.SetDebugLogging(ValConfig.EnableDebugMode.Value);
+            ValConfig.EnableDebugMode.SettingChanged += global::DvergerAutomation.Logger.EnableDebugLogging;
+            ValConfig.SeekAllowGround.SettingChanged += SeekingIndex.GroundSettingChanged;
+            ValConfig.SeekGroundItems.SettingChanged += SeekingIndex.GroundSettingChanged;
+
+            EmbeddedResourceBundle = AssetUtils.LoadAssetBundleFromResources(BundleName, typeof(DvergerAutomation).Assembly);
+            AddStrings();
+
+            GameObject sorter = LoadPrefab("DA_Autosorter");
+            GameObject table = LoadPrefab("DA_SeekingTable");
+            GameObject lighter = LoadPrefab("DA_Lighter");
+            GameObject grinder = LoadPrefab("DA_Grinder");
+            GameObject feed = LoadPrefab(GrinderFeed.PrefabName);
+            GrinderStore.ConfigurePrefab(grinder);
+            GrinderStore.ConfigureFeedPrefab(feed);
+            MachineStore.Setup(lighter, null, LighterHub.NameToken, ValConfig.LighterStoreRows,
+                LighterHub.MinStoreRows, LighterHub.MaxStoreRows, StorageRegistry.Kind.LighterTank);
+            RetrievalBeam.Register(LoadPrefab(RetrievalBeam.PrefabName));
+
+            AddPiece(sorter, "$DA_autosorter_name", "DA_Autosorter.png", new RequirementConfig("Wood", 10, 0, true), new RequirementConfig("Stone", 5, 0, true));
+            AddPiece(table, "$DA_seek_name", "DA_SeekingTable.png", new RequirementConfig("Wood", 10, 0, true), new RequirementConfig("Resin", 5, 0, true));
+            AddPiece(lighter, LighterHub.NameToken, "DA_Lighter.png", new RequirementConfig("Stone", 10, 0, true), new RequirementConfig("Coal", 5, 0, true));
+            AddPiece(grinder, GrinderHub.NameToken, "DA_Grinder.png", new RequirementConfig("Stone", 20, 0, true), new RequirementConfig("Bronze", 5, 0, true));
+            // The hopper is spawned by the Grinder, never built.
+            if (feed != null)
+            {
+                PrefabManager.Instance.AddPrefab(new CustomPrefab(feed, true));
+            }
+
+            new Harmony(PluginGUID).PatchAll();
+        }
+
+        private static GameObject LoadPrefab(string name)
+        {
+            return EmbeddedResourceBundle != null ? EmbeddedResourceBundle.LoadAsset<GameObject>(name) : null;
+        }
+
+        private static void AddStrings()
+        {
+            using (System.IO.Stream stream = typeof(DvergerAutomation).Assembly.GetManifestResourceStream(EnglishResource))
+            {
+                if (stream == null)
+                {
+                    Log.LogWarning("The English strings are missing from the plug-in.");
+                    return;
+                }
+                using (System.IO.StreamReader reader = new System.IO.StreamReader(stream))
+                {
+                    LocalizationManager.Instance.GetLocalization().AddJsonFile("English", reader.ReadToEnd());
+                }
+            }
+        }
+
+        private static void AddPiece(GameObject prefab, string nameToken, string icon, params RequirementConfig[] requirements)
+        {
+            if (prefab == null)
+            {
+                Log.LogWarning(nameToken + ": its prefab is missing from the asset bundle; it cannot be built.");
+                return;
+            }
+            PieceConfig config = new PieceConfig
+            {
+                Name = nameToken,
+                PieceTable = "Hammer",
+                Category = "Misc",
+                Icon = EmbeddedResourceBundle.LoadAsset<Sprite>(icon),
+                Requirements = requirements,
+            };
+            PieceManager.Instance.AddPiece(new CustomPiece(prefab, true, config));
+        }
+    }
+
     /// <summary>Registers the storage RPCs once per routed-RPC instance and resets the
     /// per-session request tables when a game starts.</summary>
     [HarmonyPatch(typeof(Game), "Start")]

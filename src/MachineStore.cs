@@ -55,7 +55,7 @@ namespace DvergerAutomation
             box.m_discoverStat = PlayerStatType.ContainersInspected;
         }
 
-        static void ApplySize(Container box, int rows, int minRows, int maxRows)
+        internal static void ApplySize(Container box, int rows, int minRows, int maxRows)
         {
             box.m_width = Width;
             // Rows are clamped into range, so 12 with a range of 2 to 10 gives 10.
