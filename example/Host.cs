@@ -32,6 +32,8 @@ public class Host
     {
         if (!Chainloader.PluginInfos.ContainsKey("DvergerAutomation"))
             Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "DvergerAutomation.dll"));
+        // A new world starts from the default settings.
+        foreach (ConfigEntryBase entry in Settings.Entries()) entry.BoxedValue = entry.DefaultValue;
         World.Start();
         numbered.Clear();
         messagesShown = 0;

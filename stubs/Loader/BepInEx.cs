@@ -156,17 +156,19 @@ namespace BepInEx.Configuration
         public ConfigDescription Description { get; protected set; }
         public Type SettingType { get; protected set; }
         public abstract object BoxedValue { get; set; }
+        public abstract object DefaultValue { get; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T value;
         public event EventHandler SettingChanged;
-        public T DefaultValue { get; }
+        private readonly T defaultValue;
+        public override object DefaultValue => defaultValue;
 
         internal ConfigEntry(ConfigDefinition definition, T defaultValue, ConfigDescription description)
         {
-            Definition = definition; Description = description; SettingType = typeof(T); DefaultValue = defaultValue;
+            Definition = definition; Description = description; SettingType = typeof(T); this.defaultValue = defaultValue;
             value = defaultValue;
         }
 
