@@ -274,6 +274,14 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_inventory = new Inventory(m_name, null, m_width, m_height);
         m_inventory.m_onChanged = OnContainerChanged;
         Load();
+        WearNTear wear = m_nview.GetComponent<WearNTear>();
+        if (wear != null) wear.m_onDestroyed += OnDestroyed;
+    }
+
+    /// <summary>A chest that breaks spills what it held (done by its owner).</summary>
+    private void OnDestroyed()
+    {
+        if (m_nview != null && m_nview.IsOwner()) DropAllItems();
     }
 
     private void Update()
