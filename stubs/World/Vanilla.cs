@@ -14,6 +14,8 @@ namespace StandIn
             ["item_wood"] = "Wood", ["item_stone"] = "Stone", ["item_resin"] = "Resin", ["item_coal"] = "Coal",
             ["item_bronze"] = "Bronze", ["item_blackcore"] = "Black core", ["item_arrow_wood"] = "Wood arrow",
             ["item_sword_bronze"] = "Bronze sword",
+            ["item_wood_description"] = "Logs from a felled tree.", ["item_stone_description"] = "A rough grey rock, good for building.",
+            ["item_sword_bronze_description"] = "A sharp blade of bronze.",
             ["piece_chestwood"] = "Wood chest", ["piece_workbench"] = "Workbench", ["piece_workbench_ext1"] = "Chopping block",
             ["piece_hearth"] = "Hearth", ["piece_oven"] = "Stone oven", ["tool_cart"] = "Cart", ["ship_karve"] = "Karve",
             ["piece_guardstone"] = "Ward", ["npc_haldor"] = "Haldor",
