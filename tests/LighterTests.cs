@@ -18,7 +18,7 @@ public class LighterTests : WorldTest
         Assert.Contains("Fuel 10/20", Play("show 2"));
 
         string hover = Play("place piece_oven 0 3", "hover 1");
-        Assert.Contains("Tending 2 fires within 10 m", hover);
+        Assert.Contains("Fires tended: 2 · within 10 m", hover);
         Assert.Contains("Needs: Wood", hover);
 
         // Round two: 12 in stock, the empty oven (0/10) goes before the half-full hearth (10/20).
@@ -75,7 +75,7 @@ public class LighterTests : WorldTest
         // Ignored prefab names are trimmed and compared without case.
         Set("LighterIgnoredPieces", " Hearth , ");
         Play("set LighterEnabled true", "wait 12");
-        Assert.Contains("Tending 1 fires", Play("hover 1"));
+        Assert.Contains("Fires tended: 1", Play("hover 1"));
         Assert.Contains("Fuel 0/20", Play("show 2"));
         Assert.Contains("Fuel 10/10", Play("show 3"));
         Assert.Contains("Wood x20", Play("show 1"));

@@ -25,7 +25,7 @@ public class SeekingTests : WorldTest
     {
         Setup();
         string shown = Play("use 1", "panel");
-        Assert.Contains("== 2 chests and 0 items on the ground within 20 m", shown);
+        Assert.Contains("== Chests: 2 · on the ground: 0 · within 20 m", shown);
         Assert.Equal(new[] { "Stone x20", "Wood x40", "Bronze sword" }, Cells(shown));
 
         shown = Play("click 1 split 3", "click 0");
@@ -79,7 +79,7 @@ public class SeekingTests : WorldTest
         Assert.Equal(4, Cells(Play("search  , ")).Length);
 
         string materials = Play("search", "tab 2");
-        Assert.Contains("tab 2* Materials [Wood.png]: 2 kinds of items", materials);
+        Assert.Contains("tab 2* Materials [Wood.png]: Kinds of items: 2", materials);
         Assert.Equal(new[] { "Stone x20", "Wood x40" }, Cells(materials));
         Assert.Equal(4, Cells(Play("tab 2")).Length);
     }

@@ -12,7 +12,7 @@ namespace StandIn
         public static readonly Dictionary<string, string> Words = new Dictionary<string, string>
         {
             ["item_wood"] = "Wood", ["item_stone"] = "Stone", ["item_resin"] = "Resin", ["item_coal"] = "Coal",
-            ["item_bronze"] = "Bronze", ["item_blackcore"] = "Black core", ["item_arrow_wood"] = "Wood arrow",
+            ["item_bronze"] = "Bronze", ["item_blackcore"] = "Black Core", ["item_arrow_wood"] = "Wood arrow",
             ["item_sword_bronze"] = "Bronze sword",
             ["item_wood_description"] = "Logs from a felled tree.", ["item_stone_description"] = "A rough grey rock, good for building.",
             ["item_sword_bronze_description"] = "A sharp blade of bronze.",
