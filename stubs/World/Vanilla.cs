@@ -33,9 +33,9 @@ namespace StandIn
             ItemDrop arrow = Item(db, holder, "ArrowWood", "$item_arrow_wood", ItemDrop.ItemData.ItemType.Ammo, 100, 0.1f);
             ItemDrop sword = Item(db, holder, "SwordBronze", "$item_sword_bronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 0.8f);
             sword.m_itemData.m_shared.m_maxQuality = 4;
-            CraftingStation workbench = null;
-            Recipe(db, arrow, 20, workbench, ("Wood", 8, 0));
-            Recipe(db, sword, 1, workbench, ("Bronze", 8, 4), ("Wood", 2, 1));
+            // Crafted at no station, so no multi-craft bonus spreads the materials.
+            Recipe(db, arrow, 20, ("Wood", 8, 0));
+            Recipe(db, sword, 1, ("Bronze", 8, 4), ("Wood", 2, 1));
         }
 
         private static ItemDrop Item(ObjectDB db, Transform holder, string name, string token, ItemDrop.ItemData.ItemType type, int maxStack, float weight)
@@ -57,9 +57,9 @@ namespace StandIn
             return drop;
         }
 
-        private static void Recipe(ObjectDB db, ItemDrop item, int amount, CraftingStation station, params (string Item, int Amount, int PerLevel)[] resources)
+        private static void Recipe(ObjectDB db, ItemDrop item, int amount, params (string Item, int Amount, int PerLevel)[] resources)
         {
-            Recipe recipe = new Recipe { name = "Recipe_" + item.name, m_item = item, m_amount = amount, m_craftingStation = station };
+            Recipe recipe = new Recipe { name = "Recipe_" + item.name, m_item = item, m_amount = amount };
             List<Piece.Requirement> list = new List<Piece.Requirement>();
             foreach (var res in resources)
                 list.Add(new Piece.Requirement { m_resItem = db.GetItemPrefab(res.Item).GetComponent<ItemDrop>(), m_amount = res.Amount, m_amountPerLevel = res.PerLevel, m_recover = true });
