@@ -72,6 +72,14 @@ public class GrinderTests : WorldTest
     }
 
     [Fact]
+    public void WhatATraderSellsIsNotGround()
+    {
+        PlaceWithHopper();
+        Play("put 2 Hammer 1", "put 2 SwordBronze 1", "use 1 0", "wait 11");
+        Assert.Contains("Grinder Store (8x4): Hammer x1, Bronze x4, Wood x1", Play("show 1"));
+    }
+
+    [Fact]
     public void FullStoreHoldsTheFinishedBatchUntilThereIsRoom()
     {
         PlaceWithHopper();

@@ -80,6 +80,7 @@ public class SeekingTests : WorldTest
 
         string materials = Play("search", "tab 2");
         Assert.Contains("tab 2* Materials [Wood.png]: Kinds of items: 2", materials);
+        Assert.Contains("tab 7  Tools [Hammer.png]: Kinds of items: 0", materials);
         Assert.Equal(new[] { "Stone x20", "Wood x40" }, Cells(materials));
         Assert.Equal(4, Cells(Play("tab 2")).Length);
     }

@@ -1,6 +1,7 @@
 // Stand-in for the game's own data: the few vanilla items, recipes and pieces the jobs need
 // (wood, stone, resin, coal, bronze, the core item "BlackCore", a stackable crafted item and a
-// weapon with recipes, a chest, a workbench and its extension, a hearth, a cooking station with
+// weapon with recipes, the Hammer (crafted, and sold by the trader), a cooked meat, a bronze helmet,
+// a trophy and coins (the items the Seeking Table's tabs take their icons from), a chest, a workbench and its extension, a hearth, a cooking station with
 // fuel, a cart, a boat, a ward and a trader), with their English names. Blank art.
 using System.Collections.Generic;
 using UnityEngine;
@@ -13,7 +14,8 @@ namespace StandIn
         {
             ["item_wood"] = "Wood", ["item_stone"] = "Stone", ["item_resin"] = "Resin", ["item_coal"] = "Coal",
             ["item_bronze"] = "Bronze", ["item_blackcore"] = "Black Core", ["item_arrow_wood"] = "Wood arrow",
-            ["item_sword_bronze"] = "Bronze sword",
+            ["item_sword_bronze"] = "Bronze sword", ["item_hammer"] = "Hammer", ["item_meat_cooked"] = "Cooked meat",
+            ["item_helmet_bronze"] = "Bronze helmet", ["item_trophy_deer"] = "Deer trophy", ["item_coins"] = "Coins",
             ["item_wood_description"] = "Logs from a felled tree.", ["item_stone_description"] = "A rough grey rock, good for building.",
             ["item_sword_bronze_description"] = "A sharp blade of bronze.",
             ["piece_chestwood"] = "Wood chest", ["piece_workbench"] = "Workbench", ["piece_workbench_ext1"] = "Chopping block",
@@ -33,9 +35,15 @@ namespace StandIn
             ItemDrop arrow = Item(db, holder, "ArrowWood", "$item_arrow_wood", ItemDrop.ItemData.ItemType.Ammo, 100, 0.1f);
             ItemDrop sword = Item(db, holder, "SwordBronze", "$item_sword_bronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 0.8f);
             sword.m_itemData.m_shared.m_maxQuality = 4;
+            ItemDrop hammer = Item(db, holder, "Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f);
+            Item(db, holder, "CookedMeat", "$item_meat_cooked", ItemDrop.ItemData.ItemType.Consumable, 20, 1f);
+            Item(db, holder, "HelmetBronze", "$item_helmet_bronze", ItemDrop.ItemData.ItemType.Helmet, 1, 2f);
+            Item(db, holder, "TrophyDeer", "$item_trophy_deer", ItemDrop.ItemData.ItemType.Trophy, 20, 2f);
+            Item(db, holder, "Coins", "$item_coins", ItemDrop.ItemData.ItemType.Misc, 999, 0.01f);
             // Crafted at no station, so no multi-craft bonus spreads the materials.
             Recipe(db, arrow, 20, ("Wood", 8, 0));
             Recipe(db, sword, 1, ("Bronze", 8, 4), ("Wood", 2, 1));
+            Recipe(db, hammer, 1, ("Wood", 3, 1), ("Stone", 2, 1));
         }
 
         private static ItemDrop Item(ObjectDB db, Transform holder, string name, string token, ItemDrop.ItemData.ItemType type, int maxStack, float weight)
@@ -125,7 +133,9 @@ namespace StandIn
             GameObject haldor = new GameObject("Haldor");
             haldor.transform.SetParent(holder, false);
             haldor.AddComponent<ZNetView>();
-            haldor.AddComponent<Trader>().m_items.Add(new Trader.TradeItem { m_prefab = db.GetItemPrefab("Coal").GetComponent<ItemDrop>(), m_price = 5 });
+            Trader trader = haldor.AddComponent<Trader>();
+            trader.m_items.Add(new Trader.TradeItem { m_prefab = db.GetItemPrefab("Coal").GetComponent<ItemDrop>(), m_price = 5 });
+            trader.m_items.Add(new Trader.TradeItem { m_prefab = db.GetItemPrefab("Hammer").GetComponent<ItemDrop>(), m_price = 20 });
             made.Add(haldor);
             foreach (GameObject item in db.m_items) made.Add(item);
             return made;
