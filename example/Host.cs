@@ -8,6 +8,7 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
+using EpicLootAPI;
 using GUIFramework;
 using Jotunn.Managers;
 using StandIn;
@@ -192,12 +193,15 @@ public class Host
                 Panel();
                 break;
             }
+            case "enchant":
+                Enchant(args);
+                break;
             case "close":
                 World.Gui.Hide();
                 Say("The window closes.");
                 break;
             case "help":
-                Say("place give put show use hover drop goto wait set destroy list panel search tab click toggle close");
+                Say("place give put show use hover drop goto wait set destroy list panel search tab click toggle close enchant");
                 break;
             default:
                 throw new HostError($"unknown command '{command}' (try help)");
@@ -228,7 +232,8 @@ public class Host
         if (seek != null)
         {
             Say("== " + Text(seek, "DA_SeekStatus") + " | " + Text(seek, "DA_SeekDetail"));
-            Say("search: '" + SearchField().text + "'");
+            GuiInputField field = SearchField();
+            Say("search: '" + field.text + "'" + (field.text.Length == 0 && field.placeholder is TMP_Text hint ? " (" + hint.text + ")" : ""));
             int n = 0;
             foreach (Button tab in TabCells())
             {
@@ -247,7 +252,7 @@ public class Host
                 ItemDrop.ItemData item = shown.GetItemAt(i % shown.GetWidth(), i / shown.GetWidth());
                 if (item == null) continue;
                 TMP_Text amount = i < grid.m_elements.Count ? grid.m_elements[i].transform.Find("amount")?.GetComponent<TMP_Text>() : null;
-                Say($"  cell {i}: {Loc.Localize(item.m_shared.m_name)}{(amount != null && amount.enabled ? " x" + amount.text : "")}");
+                Say($"  cell {i}: {ItemName(item)}{(amount != null && amount.enabled ? " x" + amount.text : "")}");
                 cells++;
             }
             if (cells == 0) Say("  (no items listed)");
@@ -367,7 +372,39 @@ public class Host
     private void ShowInventory(string title, Inventory inventory)
     {
         List<ItemDrop.ItemData> items = inventory.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x).ToList();
-        Say(title + ": " + (items.Count == 0 ? "empty" : string.Join(", ", items.Select(i => $"{Loc.Localize(i.m_shared.m_name)} x{i.m_stack}"))));
+        Say(title + ": " + (items.Count == 0 ? "empty" : string.Join(", ", items.Select(i => $"{ItemName(i)} x{i.m_stack}"))));
+    }
+
+    /// <summary>An item's name, and for an Epic Loot magic item its magic name and effects.</summary>
+    private static string ItemName(ItemDrop.ItemData item)
+    {
+        MagicItem magic = EpicLoot.GetMagicItem(item);
+        string name = Loc.Localize(item.m_shared.m_name);
+        return magic == null ? name : $"{name} ({magic.DisplayName}: {string.Join(", ", magic.Effects.Select(e => e.EffectType))})";
+    }
+
+    /// <summary>Stands for Epic Loot's enchanting: makes the first such item in a piece's storage, or
+    /// in the pack, magic by writing the custom data Epic Loot's stand-in reads.</summary>
+    private void Enchant(string[] args)
+    {
+        Need(args, 5, "enchant <piece>|me <item> <magic name> <effect,effect> <Item:amount,...>");
+        if (!EpicLoot.IsLoaded()) { Say("Epic Loot is not loaded: start the game with the argument epicloot."); return; }
+        Inventory inventory = args[0] == "me" ? World.Player.GetInventory()
+            : (Piece(args[0]).GetComponentInChildren<Container>(true) ?? throw new HostError("that piece holds nothing")).GetInventory();
+        string name = ItemPrefab(args[1]).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+        ItemDrop.ItemData item = inventory.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x)
+            .FirstOrDefault(i => i.m_shared.m_name == name) ?? throw new HostError($"there is no {args[1]} there");
+        foreach (string part in args[4].Split(','))
+        {
+            string[] pair = part.Split(':');
+            if (pair.Length != 2) throw new HostError($"'{part}' is not Item:amount");
+            ItemPrefab(pair[0]);
+            Count(pair[1]);
+        }
+        item.m_customData[EpicLoot.MagicKey] = args[2] + "|" + args[3];
+        item.m_customData[EpicLoot.CostKey] = args[4];
+        inventory.Changed();
+        Say($"{Loc.Localize(name)} is now magic: {ItemName(item)}");
     }
 
     private void ShowMessages()

@@ -1,12 +1,18 @@
 // Stand-in for Epic Loot's API: only the members the mod calls. Epic Loot is loaded only when the
-// loader holds a plug-in under LoaderGuid (the stand-in loader holds none). A magic item is an
+// loader holds a plug-in under LoaderGuid: the stand-in loader holds EpicLootPlugin when the example
+// host is started with the argument epicloot, and none otherwise. A magic item is an
 // item whose custom data has "EpicLoot.Magic" = "Display name|effect,effect"; its enchanting
 // cost is "EpicLoot.Cost" = "Item:amount,Item:amount".
 using System.Collections.Generic;
+using BepInEx;
 using BepInEx.Bootstrap;
 
 namespace EpicLootAPI
 {
+    /// <summary>Epic Loot as the stand-in loader holds it: a plug-in under its GUID and nothing more.</summary>
+    [BepInPlugin(EpicLoot.LoaderGuid, "Epic Loot", "0.0.0")]
+    public class EpicLootPlugin : BaseUnityPlugin { }
+
     public class ItemAmount
     {
         public string Item = "";
