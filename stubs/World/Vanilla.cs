@@ -1,8 +1,9 @@
 // Stand-in for the game's own data: the few vanilla items, recipes and pieces the jobs need
 // (wood, stone, resin, coal, bronze, the core item "BlackCore", a stackable crafted item and a
 // weapon with recipes, the Hammer (crafted, and sold by the trader), a cooked meat, a bronze helmet,
-// a trophy and coins (the items the Seeking Table's tabs take their icons from), a chest, a workbench and its extension, a hearth, a cooking station with
-// fuel, a cart, a boat, a ward and a trader), with their English names. Blank art.
+// a trophy and coins (the items the Seeking Table's tabs take their icons from), a chest, a
+// workbench and its extension, a hearth, a cooking station with fuel, a cart, a boat, a ward and a
+// trader), with their English names. Blank art.
 using System.Collections.Generic;
 using UnityEngine;
 
