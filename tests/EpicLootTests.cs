@@ -25,9 +25,6 @@ public class EpicLootTests
         return printed.Split("\n$ ").Skip(1).Select(chunk => chunk + "\n").ToArray();
     }
 
-    private static string[] Cells(string printed)
-        => printed.Split('\n').Where(l => l.StartsWith("  cell ")).Select(l => l.Substring(l.IndexOf(':') + 2).TrimEnd()).ToArray();
-
     private const string Magic = "Bronze sword (Emberbite: Fire, Speed)";
 
     [Fact]
@@ -37,12 +34,12 @@ public class EpicLootTests
             "enchant 2 SwordBronze Emberbite Fire,Speed Coal:4", "use 1", "panel", "tab 10", "tab 1", "search ember", "search @fire", "search @bronze",
             "search", "click 1", "show me", "show 2");
         Assert.Contains("search: '' (Search... (@ for enchantments))", shown[6]);
-        Assert.Equal(new[] { "Bronze sword", Magic }, Cells(shown[6]));
+        Assert.Equal(new[] { "Bronze sword", Magic }, SeekingTests.Cells(shown[6]));
         Assert.Contains("tab 10* Magic [Magic]: Kinds of items: 1", shown[7]);
-        Assert.Equal(new[] { Magic }, Cells(shown[7]));
-        Assert.Equal(new[] { Magic }, Cells(shown[9]));
-        Assert.Equal(new[] { Magic }, Cells(shown[10]));
-        Assert.Empty(Cells(shown[11]));
+        Assert.Equal(new[] { Magic }, SeekingTests.Cells(shown[7]));
+        Assert.Equal(new[] { Magic }, SeekingTests.Cells(shown[9]));
+        Assert.Equal(new[] { Magic }, SeekingTests.Cells(shown[10]));
+        Assert.Empty(SeekingTests.Cells(shown[11]));
         // That very sword, its custom data kept, goes into the pack; the plain one stays.
         Assert.Contains("Pack: " + Magic + " x1", shown[14]);
         Assert.Contains("Wood chest (5x2): Bronze sword x1\n", shown[15]);

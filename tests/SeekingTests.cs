@@ -12,7 +12,7 @@ public class SeekingTests : WorldTest
     private string Setup() => Play("place DA_SeekingTable 0 2", "place piece_chest_wood 3 0", "place piece_chest_wood -3 0",
         "place piece_chest_wood 40 0", "put 2 Wood 30", "put 2 Stone 20", "put 3 Wood 10", "put 3 SwordBronze 1", "put 4 Wood 99");
 
-    private static string[] Cells(string printed)
+    internal static string[] Cells(string printed)
         => printed.Split("== ").Last().Split('\n').Where(l => l.StartsWith("  cell ")).Select(l => l.Substring(l.IndexOf(':') + 2).TrimEnd()).ToArray();
 
     private static Container At(float x, float z) => ZNetScene.instance.Instances()
