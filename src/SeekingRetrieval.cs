@@ -402,7 +402,7 @@ namespace DvergerAutomation
                         if (me != null && shown != null) me.ShowPickupMessage(shown, gained);
                         if (!late && table != null && chest != null)
                             table.ShowRetrieval(chest.transform.position + Vector3.up * 0.5f);
-                        if (status == StorageRpc.Status.Partial) SeekingIndex.Release(held);
+                        SeekingIndex.Release(held);
                         SeekingIndex.MarkDirty();
                         return;
                     }

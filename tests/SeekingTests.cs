@@ -66,6 +66,25 @@ public class SeekingTests : WorldTest
     }
 
     [Fact]
+    public void AFullTakeFromAnotherPeersChestReleasesItsHoldWhenTheReplyComes()
+    {
+        Play("place DA_SeekingTable 0 2", "place piece_chest_wood 3 0", "put 2 Wood 10");
+        ZDO chest = At(3, 0).m_nview.GetZDO();
+        chest.SetOwner(2);
+        Play("use 1", "click 0 split 4");
+        // Peer 2 serves the take, and its reply comes in the frame the player clicks for the rest.
+        chest.SetOwner(ZDOMan.GetSessionID());
+        Relay("DA_StorageRequest");
+        chest.SetOwner(2);
+        Relay("DA_StorageReply");
+        Play("click 0 split 6");
+        chest.SetOwner(ZDOMan.GetSessionID());
+        Relay("DA_StorageRequest");
+        Relay("DA_StorageReply");
+        Assert.Equal((10, 0), (Pack.CountItems("$item_wood"), Wood(3, 0)));
+    }
+
+    [Fact]
     public void SearchMatchesAnyNameWordOrTheWholeDescriptionAndTabsFilter()
     {
         Setup();

@@ -20,17 +20,6 @@ public class StorageRpcTests : WorldTest
         => StorageRpc.Send(chest, StorageRpc.Op.TakeExact, a => StorageOps.WriteTakeExact(a, Item("Wood"), new Vector2i(x, y), amount),
             (status, reply, late) => done.Add((status, status > Status.Partial ? 0 : ItemCodec.Read(reply, out _).Sum(i => i.m_stack), late)), true);
 
-    private static ZRoutedRpc Rpc => ZRoutedRpc.instance;
-
-    /// <summary>Hands the last message sent to peer 2 back to this peer as if peer 2 sent it.</summary>
-    private static void Relay(string method)
-    {
-        ZRoutedRpc.Message sent = Rpc.Outbox.Last();
-        Assert.Equal((2L, method), (sent.Target, sent.Method));
-        sent.Parameters.SetPos(0);
-        Rpc.DeliverFrom(2, method, sent.Parameters.ReadPackage());
-    }
-
     private int Wood => chest.GetInventory().CountItems("$item_wood");
 
     [Fact]

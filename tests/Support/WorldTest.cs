@@ -39,5 +39,14 @@ public abstract class WorldTest
 
     protected static string LastMessage => World.Player.Messages.LastOrDefault() ?? "";
 
+    /// <summary>Hands the last message sent to peer 2 back to this peer as if peer 2 sent it.</summary>
+    protected static void Relay(string method)
+    {
+        ZRoutedRpc.Message sent = ZRoutedRpc.instance.Outbox.Last();
+        Assert.Equal((2L, method), (sent.Target, sent.Method));
+        sent.Parameters.SetPos(0);
+        ZRoutedRpc.instance.DeliverFrom(2, method, sent.Parameters.ReadPackage());
+    }
+
     protected static void Set(string setting, object value) => Host.Settings.Find(setting).BoxedValue = value;
 }
