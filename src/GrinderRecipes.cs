@@ -159,12 +159,13 @@ namespace DvergerAutomation
             // Yield is clamped to 0–1 before scaling. A yield of 0.5 on 3 units gives a scale of
             // 1.5.
             float scale = Mathf.Clamp01(yield) * units;
+            bool added = false;
             // Owed is never null here, because the empty recipe list returned above.
             foreach (var pair in owed)
             {
-                Owe(milli, pair.Key, pair.Value * scale);
+                added |= Owe(milli, pair.Key, pair.Value * scale);
             }
-            return true;
+            return added;
         }
 
         private static bool AddEnchantingReturns(ItemDrop.ItemData item, int units, float yield,
@@ -177,6 +178,7 @@ namespace DvergerAutomation
             }
 
             float scale = Mathf.Clamp01(yield) * units;
+            bool added = false;
             foreach (var ia in cost)
             {
                 if (ia == null || string.IsNullOrEmpty(ia.Item) || ia.Amount <= 0)
@@ -188,12 +190,12 @@ namespace DvergerAutomation
                 {
                     continue;
                 }
-                Owe(milli, ia.Item, ia.Amount * scale);
+                added |= Owe(milli, ia.Item, ia.Amount * scale);
             }
-            return true;
+            return added;
         }
 
-        private static void Owe(Dictionary<string, long> milli, string prefab, float amount)
+        private static bool Owe(Dictionary<string, long> milli, string prefab, float amount)
         {
             // Amounts are converted to whole thousandths and floored; the small epsilon absorbs
             // float error just under a whole thousandth. For example, 1.5 becomes 1500. Anything
@@ -201,11 +203,12 @@ namespace DvergerAutomation
             long whole = (long)Math.Floor(amount * 1000.0 + 0.0001);
             if (whole <= 0)
             {
-                return;
+                return false;
             }
             long total;
             milli.TryGetValue(prefab, out total);
             milli[prefab] = total + whole;
+            return true;
         }
 
         private static Dictionary<string, float> CostPerItem(Recipe recipe, int quality, bool stackable)
