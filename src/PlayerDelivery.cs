@@ -9,9 +9,9 @@ namespace DvergerAutomation
         static bool packChanged;
         /// <summary>
         /// Items that arrived while there was no local player, kept with how they should be
-        /// dropped.
+        /// dropped and whether they go to your feet rather than the pack.
         /// </summary>
-        struct Parked { internal ItemDrop.ItemData Item; internal bool AsIfDropped; }
+        struct Parked { internal ItemDrop.ItemData Item; internal bool AsIfDropped; internal bool AtFeet; }
         static readonly List<Parked> Waiting = new List<Parked>();
         static readonly List<Parked> Scratch = new List<Parked>();
 
@@ -45,7 +45,7 @@ namespace DvergerAutomation
         internal static void DropAtFeet(ItemDrop.ItemData item)
         {
             Player player = Player.m_localPlayer;
-            if (player == null) { Waiting.Add(new Parked { Item = item, AsIfDropped = true }); return; }
+            if (player == null) { Waiting.Add(new Parked { Item = item, AsIfDropped = true, AtFeet = true }); return; }
             Drop(player, item, item.m_stack, true);
         }
 
@@ -84,7 +84,11 @@ namespace DvergerAutomation
                 // Waiting is copied and cleared first, so Give can add to it without disturbing
                 // the loop.
                 Scratch.Clear(); Scratch.AddRange(Waiting); Waiting.Clear();
-                foreach (Parked item in Scratch) Give(item.Item, null, item.AsIfDropped);
+                foreach (Parked item in Scratch)
+                {
+                    if (item.AtFeet) DropAtFeet(item.Item);
+                    else Give(item.Item, null, item.AsIfDropped);
+                }
                 Scratch.Clear();
             }
 
