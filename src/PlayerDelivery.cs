@@ -84,10 +84,10 @@ namespace DvergerAutomation
                 // Waiting is copied and cleared first, so Give can add to it without disturbing
                 // the loop.
                 Scratch.Clear(); Scratch.AddRange(Waiting); Waiting.Clear();
-                foreach (Parked item in Scratch)
+                foreach (Parked parked in Scratch)
                 {
-                    if (item.AtFeet) DropAtFeet(item.Item);
-                    else Give(item.Item, null, item.AsIfDropped);
+                    if (parked.AtFeet) DropAtFeet(parked.Item);
+                    else Give(parked.Item, null, parked.AsIfDropped);
                 }
                 Scratch.Clear();
             }

@@ -75,7 +75,7 @@ namespace DvergerAutomation
         private static bool capped;
         private static bool resetView;
         private static bool blocking;
-        // Amount labels: MMO (EpicLootAPI) recolors every slot when an item's count
+        // Amount labels: Epic Loot recolors every slot when an item's count
         // changes; a throwaway stand-in label receives those writes instead.
         private static TMP_Text amountStandIn;
         /// <summary>
@@ -375,8 +375,8 @@ namespace DvergerAutomation
             }
             if (EpicLootIntegration.Active)
             {
-                RectTransform mmo = FilterPopupUI.Plate(gui, strip, ref bottom, plateWidth);
-                AddTab(FilterPopupUI.TextCell<TabCell>(gui, mmo, 6f, 28f, Localization.instance.Localize("$DA_seek_tab_enchanted")), TabKind.Enchanted, null);
+                RectTransform enchantedPlate = FilterPopupUI.Plate(gui, strip, ref bottom, plateWidth);
+                AddTab(FilterPopupUI.TextCell<TabCell>(gui, enchantedPlate, 6f, 28f, Localization.instance.Localize("$DA_seek_tab_enchanted")), TabKind.Enchanted, null);
             }
 
             // The "search grounded items" switch is its own plate below, not tabs.
@@ -663,9 +663,9 @@ namespace DvergerAutomation
             return index >= 0 && index < Shown.Count ? Shown[index] : null;
         }
 
-        // Stack counts must follow the totals AND MMO's enchant recolor, so the grid's labels
+        // Stack counts must follow the totals AND Epic Loot's enchant recolor, so the grid's labels
         // are taken over: every element's label is captured once and pointed at one stand-in
-        // (MMO's writes land there), and the captured labels are written here. Both writes
+        // (Epic Loot's writes land there), and the captured labels are written here. Both writes
         // only happen when what they would SHOW changes, not every frame.
         private static void CaptureAmountLabels()
         {
@@ -1171,11 +1171,11 @@ namespace DvergerAutomation
             {
                 return;
             }
-            InventoryGrid hotbar = gui.m_playerGrid;
+            InventoryGrid playerGrid = gui.m_playerGrid;
             // The column is clamped to the player grid width, and the row is its bottom one.
-            hotbar.SetGamepadSelection(new Vector2i(
-                Mathf.Clamp(pos.x, 0, Mathf.Max(0, hotbar.GridWidth - 1)),
-                Mathf.Max(0, hotbar.m_height - 1)));
+            playerGrid.SetGamepadSelection(new Vector2i(
+                Mathf.Clamp(pos.x, 0, Mathf.Max(0, playerGrid.GridWidth - 1)),
+                Mathf.Max(0, playerGrid.m_height - 1)));
             gui.SetActiveGroup(1, true);
         }
 
