@@ -138,7 +138,7 @@ namespace DvergerAutomation
         }
 
         // Share of the tank already in. A piece without a tank reports 1.
-        internal static float Fill(UnityEngine.Component burner)
+        internal static float Fill(Component burner)
         {
             float max = MaxFuel(burner);
             // A tankless piece counts as full, so it sorts last and nothing divides by zero.
@@ -186,7 +186,7 @@ namespace DvergerAutomation
             }
         }
 
-        internal static UnityEngine.Component Find(UnityEngine.GameObject root)
+        internal static Component Find(GameObject root)
         {
             if (root == null) return null;
             // Fireplace is tried first, then CookingStation, then Smelter. A child that takes no

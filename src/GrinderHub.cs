@@ -35,7 +35,7 @@ namespace DvergerAutomation
     /// The lever rests at LeverIdleAngle and swings to LeverRunAngle around LeverAxis while the
     /// machine is busy.
     /// </summary>
-    public UnityEngine.Vector3 LeverAxis = UnityEngine.Vector3.right;
+    public Vector3 LeverAxis = Vector3.right;
     public float LeverIdleAngle = -30f;
     public float LeverRunAngle = 110f;
     private const float LeverSwing = 300f;

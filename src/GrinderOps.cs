@@ -66,7 +66,7 @@ namespace DvergerAutomation
             }
             // Sent only to the current owner, which checks again before acting.
             ZRoutedRpc.instance.InvokeRoutedRPC(
-                zdo.GetOwner(), FeedDisposeRpc, new object[] { zdo.m_uid });
+                zdo.GetOwner(), FeedDisposeRpc, zdo.m_uid);
         }
 
         private static void RPC_FeedDispose(long sender, ZDOID id)

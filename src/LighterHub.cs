@@ -21,8 +21,8 @@ namespace DvergerAutomation
 
         internal Container Store { get; private set; }
 
-        private readonly List<UnityEngine.Component> inRange = new List<UnityEngine.Component>();
-        private readonly List<UnityEngine.Component> toFill = new List<UnityEngine.Component>();
+        private readonly List<Component> inRange = new List<Component>();
+        private readonly List<Component> toFill = new List<Component>();
         private readonly List<int> amounts = new List<int>();
         private readonly Dictionary<string, int> stock = new Dictionary<string, int>();
         private readonly Dictionary<string, int> taken = new Dictionary<string, int>();
@@ -97,7 +97,7 @@ namespace DvergerAutomation
             // Emptiest first, so the stock goes where it is needed most.
             stock.Clear();
             toFill.Clear();
-            foreach (UnityEngine.Component burner in inRange)
+            foreach (Component burner in inRange)
             {
                 if (FuelBurners.Room(burner) <= 0) continue;
                 string fuel = FuelBurners.FuelName(burner);
@@ -116,7 +116,7 @@ namespace DvergerAutomation
             // Work out every amount against the counted stock before removing anything.
             amounts.Clear();
             taken.Clear();
-            foreach (UnityEngine.Component burner in toFill)
+            foreach (Component burner in toFill)
             {
                 string fuel = FuelBurners.FuelName(burner);
                 // Stock returns the count left after earlier allocations this tick, so later
@@ -194,7 +194,7 @@ namespace DvergerAutomation
             FuelBurners.InRange(transform.position, Radius, inRange);
             // Every burner in range counts as tended, stocked or not.
             surveyTended = inRange.Count;
-            foreach (UnityEngine.Component burner in inRange)
+            foreach (Component burner in inRange)
             {
                 string fuel = FuelBurners.FuelName(burner);
                 if (fuel == null) continue;

@@ -19,7 +19,7 @@ namespace DvergerAutomation
             // With no fuel burner found, the piece is kept rather than handed over.
             if (burner == null) return true;
             // The hopper check applies only to smelters.
-            return LighterHub.FedHere(burner) || ((burner as Smelter) is Smelter s && HopperNetwork.FedHere(s));
+            return LighterHub.FedHere(burner) || (burner is Smelter s && HopperNetwork.FedHere(s));
         }
 
         private static readonly OwnerHandover Handover =

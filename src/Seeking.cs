@@ -604,8 +604,8 @@ namespace DvergerAutomation
 
         internal static IEnumerable<CodeInstruction> Rewrite(IEnumerable<CodeInstruction> instructions, string method)
         {
-            MethodInfo original = AccessTools.Method(typeof(InventoryGui), "IsContainerOpen", null, null);
-            MethodInfo replacement = AccessTools.Method(typeof(SeekingFocus), "ContainerOrSeekOpen", null, null);
+            MethodInfo original = AccessTools.Method(typeof(InventoryGui), "IsContainerOpen");
+            MethodInfo replacement = AccessTools.Method(typeof(SeekingFocus), "ContainerOrSeekOpen");
             List<CodeInstruction> codes = new List<CodeInstruction>(instructions);
             bool replaced = false;
             foreach (CodeInstruction code in codes)

@@ -92,7 +92,7 @@ namespace DvergerAutomation
             get
             {
                 // With no orb point, the beam starts 1.9 units above the table's origin.
-                if (!(OrbPoint != null)) return transform.position + Vector3.up * 1.9f;
+                if (OrbPoint == null) return transform.position + Vector3.up * 1.9f;
                 return OrbPoint.position;
             }
         }

@@ -20,7 +20,7 @@ namespace DvergerAutomation
         internal static Use Read(ZNetView nview)
         {
             if (nview == null || !nview.IsValid()) return Use.None;
-            return (Use)(byte)(nview.GetZDO().GetInt(Key, 0) & (int)Known);
+            return (Use)(nview.GetZDO().GetInt(Key, 0) & (int)Known);
         }
 
         internal static bool Excludes(Container container, Use use)
@@ -40,17 +40,17 @@ namespace DvergerAutomation
                 (StorageRpc.Status status, ZPackage reply, bool late) =>
                 {
                     if (late || status == StorageRpc.Status.Ok) return;
-                    Player.m_localPlayer?.Message(global::MessageHud.MessageType.Center, "$DA_exclude_failed");
+                    Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "$DA_exclude_failed");
                 }, true);
         }
 
         private static StorageRpc.Status Set(Container container, ZPackage args, ZPackage reply)
         {
-            Use use = (Use)(byte)(args.ReadByte() & (int)Known);
+            Use use = (Use)args.ReadByte() & Known;
             bool excluded = args.ReadBool();
             ZDO zdo = container.m_nview.GetZDO();
             // Only the requested bits change. Stored 3 with Seeker cleared gives 1.
-            Use value = (Use)(byte)((int)Read(container.m_nview) & ~(int)use);
+            Use value = Read(container.m_nview) & ~use;
             if (excluded) value |= use;
             zdo.Set(Key, (int)value);
             // Lets the registry count the change in ExclusionChanges.
