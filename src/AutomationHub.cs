@@ -112,11 +112,11 @@ public class AutomationHub : MonoBehaviour
         }
     }
 
-    private static readonly WaitForSeconds InitialScanWait = new(1f);
+    private static readonly WaitForSeconds InitialScanWait = new(InitialScanInterval);
     private static readonly WaitForSeconds VehicleRelinkWait = new(VehicleRelinkInterval);
 
     /// <summary>
-    /// Must equal InitialScanWait, because every window pass adds this much time to the elapsed
+    /// InitialScanWait waits this long, and every window pass adds this much time to the elapsed
     /// count.
     /// </summary>
     private const float InitialScanInterval = 1f;

@@ -192,7 +192,7 @@ namespace DvergerAutomation
     // Off by config, or by the world key that makes crafting free.
     private static bool Disabled =>
       !ValConfig.GrinderEnabled.Value ||
-      (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey((GlobalKeys)25));
+      (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoCraftCost));
 
     /// <summary>
     /// What a disabled machine reads, naming the actual switch that turned it off.
@@ -318,7 +318,7 @@ namespace DvergerAutomation
       if (Time.time - this.feedMissingSince < FeedGraceSeconds)
         return;
 
-      GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("DA_GrinderFeed") : null;
+      GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(GrinderFeed.PrefabName) : null;
       if (prefab == null)
       {
         if (!this.warnedNoFeedPrefab)
@@ -886,7 +886,6 @@ namespace DvergerAutomation
     // The queue, cached against the raw bytes it was parsed from
     //===================================================================
 
-    private const int MaxQueueBytes = 16384;
     private byte[] queueRaw;
     private List<GrinderQueue.Entry> queue;
 
@@ -977,9 +976,9 @@ namespace DvergerAutomation
         if (taken.Count >= room)
           break;
         GrinderQueue.Entry entry = GrinderQueue.NewEntry(item);
-        // Loading stops at the first stack that would push the queue past MaxQueueBytes. Later
-        // stacks are not skipped over, so grid order is kept.
-        if (bytes + entry.Blob.Length > MaxQueueBytes)
+        // Loading stops at the first stack that would push the queue past GrinderQueue.MaxBytes.
+        // Later stacks are not skipped over, so grid order is kept.
+        if (bytes + entry.Blob.Length > GrinderQueue.MaxBytes)
           break;
         bytes += entry.Blob.Length;
         added.Add(entry);

@@ -14,8 +14,8 @@ namespace DvergerAutomation
         /// these prefab names and hashes must match the registered prefabs.
         /// </summary>
         internal const string GrinderPrefab = "DA_Grinder";
-        internal static readonly int GrinderHash = "DA_Grinder".GetStableHashCode();
-        internal static readonly int FeedHash = "DA_GrinderFeed".GetStableHashCode();
+        internal static readonly int GrinderHash = GrinderPrefab.GetStableHashCode();
+        internal static readonly int FeedHash = GrinderFeed.PrefabName.GetStableHashCode();
 
         /// <summary>
         /// Near compares squared distances, so a quarter unit becomes 0.0625 and no square root is

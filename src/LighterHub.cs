@@ -182,7 +182,7 @@ namespace DvergerAutomation
         // fuels are missing for burners that still have room.
         private void Survey()
         {
-            if (Time.time - surveyedAt < 1f) return;
+            if (Time.time - surveyedAt < SurveySeconds) return;
             surveyedAt = Time.time;
             surveyTended = 0;
             surveyHasFuel = false;
