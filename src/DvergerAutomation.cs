@@ -329,9 +329,8 @@ namespace DvergerAutomation
             {
                 return null;
             }
-            Container container;
             // Access is checked as the local player, or as id 0 when there is no profile.
-            return TryResolveStorage(go, LocalPlayerId(), out container) ? container : null;
+            return TryResolveStorage(go, LocalPlayerId(), out Container container) ? container : null;
         }
     }
 }

@@ -61,8 +61,7 @@ namespace DvergerAutomation
             {
                 return null;
             }
-            bool ok;
-            var read = ItemCodec.Read(new ZPackage(entry.Blob), out ok);
+            var read = ItemCodec.Read(new ZPackage(entry.Blob), out bool ok);
             // A blob must hold exactly one item. Anything else is marked unreadable so it is not
             // decoded again on every call.
             if (!ok || read.Count != 1)

@@ -151,8 +151,7 @@ namespace DvergerAutomation
                 // dictionary's own keys throws.
                 foreach (var name in new List<string>(owed.Keys))
                 {
-                    float perItem;
-                    owed[name] = cost.TryGetValue(name, out perItem) ? Mathf.Min(owed[name], perItem) : 0f;
+                    owed[name] = cost.TryGetValue(name, out float perItem) ? Mathf.Min(owed[name], perItem) : 0f;
                 }
             }
 
@@ -205,8 +204,7 @@ namespace DvergerAutomation
             {
                 return false;
             }
-            long total;
-            milli.TryGetValue(prefab, out total);
+            milli.TryGetValue(prefab, out long total);
             milli[prefab] = total + whole;
             return true;
         }
@@ -246,8 +244,7 @@ namespace DvergerAutomation
                         continue;
                     }
                     string name = req.m_resItem.gameObject.name;
-                    float received;
-                    map.TryGetValue(name, out received);
+                    map.TryGetValue(name, out float received);
                     // The first level, and every level of a stackable item, is divided by items
                     // per craft. Upgrade levels of non-stackable items count in full. For example,
                     // 2 wood for 5 arrows gives 0.4 wood per arrow.
@@ -309,8 +306,7 @@ namespace DvergerAutomation
             {
                 return Scratch;
             }
-            List<Recipe> wanted;
-            if (!ByName.TryGetValue(item.m_shared.m_name, out wanted))
+            if (!ByName.TryGetValue(item.m_shared.m_name, out List<Recipe> wanted))
             {
                 return Scratch;
             }
@@ -358,8 +354,7 @@ namespace DvergerAutomation
                 // Recipes are keyed by shared m_name, the same key Enabled looks up. Different
                 // prefabs sharing a name are merged.
                 string name = recipe.m_item.m_itemData.m_shared.m_name;
-                List<Recipe> list;
-                if (!ByName.TryGetValue(name, out list))
+                if (!ByName.TryGetValue(name, out List<Recipe> list))
                 {
                     list = new List<Recipe>();
                     ByName[name] = list;

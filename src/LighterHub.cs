@@ -151,10 +151,9 @@ namespace DvergerAutomation
 
         private int Stock(Inventory inv, string fuel)
         {
-            int n;
             // Each fuel is counted once per tick. After that the cached number is lowered as it is
             // allocated, not recounted.
-            if (!stock.TryGetValue(fuel, out n)) { n = inv.CountItems(fuel, -1, false); stock[fuel] = n; }
+            if (!stock.TryGetValue(fuel, out int n)) { n = inv.CountItems(fuel, -1, false); stock[fuel] = n; }
             return n;
         }
 

@@ -379,8 +379,7 @@ namespace DvergerAutomation
             // magicIndex restarts at 0 on every regroup, so these keys are only unique within one
             // rebuild.
             string key = magic ? "magic#" + (magicIndex++).ToString() : GroupKey(item);
-            SeekEntry entry;
-            if (!Groups.TryGetValue(key, out entry))
+            if (!Groups.TryGetValue(key, out SeekEntry entry))
             {
                 entry = new SeekEntry { Sample = item, Magic = magic };
                 Categorize(entry);

@@ -149,10 +149,8 @@ namespace DvergerAutomation
                 bool aOwner = a.m_nview != null && a.m_nview.IsOwner();
                 bool bOwner = b.m_nview != null && b.m_nview.IsOwner();
                 if (aOwner != bOwner) return aOwner ? -1 : 1;
-                Vector3 ao = a.transform.position - origin;
-                float ad = ao.sqrMagnitude;
-                Vector3 bo = b.transform.position - origin;
-                return ad.CompareTo(bo.sqrMagnitude);
+                return (a.transform.position - origin).sqrMagnitude
+                    .CompareTo((b.transform.position - origin).sqrMagnitude);
             });
 
             foreach (Container chest in ChestOrder)
@@ -206,13 +204,8 @@ namespace DvergerAutomation
                 GroundScratch.Add(candidate);
             }
 
-            GroundScratch.Sort((a, b) =>
-            {
-                Vector3 ao = a.Drop.transform.position - origin;
-                float ad = ao.sqrMagnitude;
-                Vector3 bo = b.Drop.transform.position - origin;
-                return ad.CompareTo(bo.sqrMagnitude);
-            });
+            GroundScratch.Sort((a, b) => (a.Drop.transform.position - origin).sqrMagnitude
+                .CompareTo((b.Drop.transform.position - origin).sqrMagnitude));
 
             foreach (SeekSource ground in GroundScratch)
             {

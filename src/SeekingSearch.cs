@@ -277,10 +277,9 @@ namespace DvergerAutomation
         {
             if (effect == null || string.IsNullOrEmpty(effect.EffectType)) return;
 
-            string name;
             // An empty name is cached too, so an effect without display text is not looked up
             // again.
-            if (!EffectNames.TryGetValue(effect.EffectType, out name))
+            if (!EffectNames.TryGetValue(effect.EffectType, out string name))
             {
                 EpicLootAPI.MagicItemEffectDefinition definition = EpicLootAPI.MagicItemEffectDefinition.Copy(effect.EffectType);
                 string display = definition != null ? definition.DisplayText : "";

@@ -628,8 +628,7 @@ namespace DvergerAutomation
             for (int i = 0; i < Shown.Count; i++)
             {
                 ItemDrop.ItemData sample = Shown[i].Sample;
-                ItemDrop.ItemData copy;
-                if (!cellCopies.TryGetValue(sample, out copy))
+                if (!cellCopies.TryGetValue(sample, out ItemDrop.ItemData copy))
                 {
                     copy = sample.Clone();
                     // The clone may carry the sample's equipped flag; a display cell never shows
